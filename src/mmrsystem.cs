@@ -408,10 +408,9 @@ namespace LocalRatingSystem
         public void ConsumeStreakShieldBuff() { if (StreakShieldBuffCount > 0) { StreakShieldBuffCount--; IsStreakShieldActive = false; Save(); } }
 
         /// <summary>
-        /// This is a substring test on the whole list, so an id that is part of another unlocked id
-        /// also counts as unlocked.
+        /// An id counts as unlocked only when it is one whole entry of the comma-separated list.
         /// </summary>
-        public bool IsFrameUnlocked(string frameId) => UnlockedFrames.Contains(frameId);
+        public bool IsFrameUnlocked(string frameId) => UnlockedFrames.Split(',').Contains(frameId);
         public void UnlockFrame(string frameId)
         {
             if (!IsFrameUnlocked(frameId))
@@ -440,10 +439,9 @@ namespace LocalRatingSystem
         public static CharStats Parse(string data)
         {
             var parts = data.Split('|');
-            // Malformed data yields zeroed stats, but a non-numeric field with the right count
-            // still throws from int.Parse.
-            if (parts.Length != 3) return new CharStats();
-            return new CharStats { Wins = int.Parse(parts[0]), Losses = int.Parse(parts[1]), PtsEarned = int.Parse(parts[2]) };
+            // Malformed data, a wrong field count or a non-numeric field, yields zeroed stats.
+            if (parts.Length != 3 || !int.TryParse(parts[0], out int wins) || !int.TryParse(parts[1], out int losses) || !int.TryParse(parts[2], out int pts)) return new CharStats();
+            return new CharStats { Wins = wins, Losses = losses, PtsEarned = pts };
         }
     }
 }
