@@ -69,9 +69,10 @@ namespace LocalRatingSystem
             
             var localBody = localMaster.GetBody();
 
-            // A win is counted only when the run ended on the server side and the local body still
-            // exists and is alive; a dead or missing body counts as no victory.
-            bool isVictory = RoR2.Run.instance.isGameOverServer && localBody != null && localBody.healthComponent != null && localBody.healthComponent.alive;
+            // The game over controller awakes on the host and on every client when the run ends, so
+            // a win is counted when the local body still exists and is alive; a dead or missing body
+            // counts as no victory.
+            bool isVictory = localBody != null && localBody.healthComponent != null && localBody.healthComponent.alive;
             if (isVictory)
             {
                 MMRPlugin.Instance.OnGameVictory();
@@ -264,6 +265,8 @@ namespace LocalRatingSystem
     public class SecureProfile
     {
         private string savePath;
+        // Set when the stored profile could not be read, so Save leaves that file as it is.
+        private bool unreadable;
         private string playerId;
 
         public int PTS { get; private set; }
@@ -301,7 +304,8 @@ namespace LocalRatingSystem
             var localUser = RoR2.LocalUserManager.GetFirstLocalUser();
             // The player id is taken once at construction; with no local user yet, "DefaultPlayer"
             // is used and records saved under a real profile name will not match.
-            playerId = localUser?.userProfile?.name ?? "DefaultPlayer";
+            // The '|' that separates the record's fields is kept out of the id.
+            playerId = (localUser?.userProfile?.name ?? "DefaultPlayer").Replace('|', '_');
             Load();
         }
 
@@ -351,11 +355,12 @@ namespace LocalRatingSystem
                 SetDefaults();
                 Save();
             }
-            catch { SetDefaults(); }
+            catch { SetDefaults(); unreadable = true; }
         }
 
         public void Save()
         {
+            if (unreadable) return;
             // Field order here must match the indexes read in Load; adding a field also means
             // changing the 17-field check and the hash index 16.
             string dataToSave = $"{playerId}|{PTS}|{Streak}|{IsCalibrating}|{CalibrationGamesLeft}|{GamesPlayedAfterCalibration}|{HasCalibratedBefore}|{Coins}|{DailyPTS}|{LastPlayedDate}|{EquippedFrame}|{UnlockedFrames}|{DoublePTSBuffCount}|{StreakShieldBuffCount}|{IsDoublePTSActive}|{IsStreakShieldActive}";

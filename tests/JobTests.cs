@@ -128,17 +128,18 @@ public class JobTests
     }
 
     [Fact]
-    public void Victory_NeedsAliveBodyAndServerGameOver()
+    public void Victory_NeedsAliveBodyAndCountsOnClients()
     {
         LoadPlugin();
         EndRun(alive: false);
-        EndRun(alive: true, onServer: false);
         user.cachedMaster.body = null;
         new GameObject("GameOver").AddComponent<GameOverController>();
         Run.instance = null;
         new GameObject("GameOver").AddComponent<GameOverController>();
-
         Assert.Equal(500, new SecureProfile().PTS);
+
+        EndRun(alive: true, onServer: false);
+        Assert.Equal(525, new SecureProfile().PTS);
     }
 
     [Fact]
