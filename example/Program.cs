@@ -48,7 +48,6 @@ foreach (var game in games)
     var master = LocalUserManager.GetFirstLocalUser().cachedMaster;
     master.body = new CharacterBody { healthComponent = new HealthComponent { alive = parts[1] == "win" } };
     Run.instance = new GameObject("Run").AddComponent<Run>();
-    Run.instance.isGameOverServer = true;
     new GameObject("GameOver").AddComponent<GameOverController>();
     Run.instance = null;
 

@@ -8,8 +8,6 @@ namespace RoR2
     public class Run : MonoBehaviour
     {
         public static Run instance;
-        // The host sets it when the run ends on the server; on a client it stays false.
-        public bool isGameOverServer;
     }
 
     public class GameOverController : MonoBehaviour

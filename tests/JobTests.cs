@@ -36,11 +36,10 @@ public class JobTests
         return new GameObject("LocalRatingSystem").AddComponent<MMRPlugin>();
     }
 
-    private void EndRun(bool alive, bool onServer = true)
+    private void EndRun(bool alive)
     {
         user.cachedMaster.body = new CharacterBody { healthComponent = new HealthComponent { alive = alive } };
         Run.instance = new GameObject("Run").AddComponent<Run>();
-        Run.instance.isGameOverServer = onServer;
         new GameObject("GameOver").AddComponent<GameOverController>();
     }
 
@@ -128,7 +127,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Victory_NeedsAliveBodyAndCountsOnClients()
+    public void Victory_NeedsAliveBody()
     {
         LoadPlugin();
         EndRun(alive: false);
@@ -138,7 +137,7 @@ public class JobTests
         new GameObject("GameOver").AddComponent<GameOverController>();
         Assert.Equal(500, new SecureProfile().PTS);
 
-        EndRun(alive: true, onServer: false);
+        EndRun(alive: true);
         Assert.Equal(525, new SecureProfile().PTS);
     }
 
